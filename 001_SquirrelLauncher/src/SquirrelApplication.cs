@@ -314,7 +314,7 @@ namespace Squirrel.Launcher
 			try
 			{
 				if (directoryName == null) return null;
-				Match match = Regex.Match(directoryName, @"\\app-(?<Version>\d+(\s*\.\s*\d+){0,3}(-[a-z][0-9a-z-]*)?)$");
+				Match match = Regex.Match(directoryName, @"[\\/]app-(?<Version>\d+(\s*\.\s*\d+){0,3}(-[a-z][0-9a-z-]*)?)$");
 				SemanticVersion version;
 				return (match.Success && SemanticVersion.TryParse(match.Groups["Version"].Value, out version)) ? version : null;
 			}
