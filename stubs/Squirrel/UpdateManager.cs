@@ -78,7 +78,7 @@ namespace Squirrel
 					if (!hash.Equals(release.SHA1, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException($"{release.Filename}: SHA1 {hash} does not match RELEASES");
 				}
 
-				string versionDirectory = Path.Combine(_appDirectory, $"app-{release.Version}");
+				string versionDirectory = VersionDirectory(release.Version);
 				using (ZipArchive archive = ZipFile.OpenRead(package))
 				{
 					var files = archive.Entries.Where(e => e.FullName.StartsWith(PackageFolder) && e.Name.Length > 0).ToList();
@@ -103,7 +103,7 @@ namespace Squirrel
 			return Task.Run(() =>
 			{
 				ReleaseEntry release = UpdateApp(null).Result;
-				foreach (string exe in Directory.GetFiles(Path.Combine(_appDirectory, $"app-{release.Version}"), "*.exe"))
+				foreach (string exe in Directory.GetFiles(VersionDirectory(release.Version), "*.exe"))
 				{
 					foreach (string shortcut in Shortcuts(exe, ShortcutLocation.StartMenu | ShortcutLocation.Desktop))
 					{
@@ -158,6 +158,11 @@ namespace Squirrel
 
 		public void Dispose()
 		{
+		}
+
+		private string VersionDirectory(SemanticVersion version)
+		{
+			return Path.Combine(_appDirectory, $"app-{version}");
 		}
 
 		private IEnumerable<SemanticVersion> InstalledVersions()
