@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
-using Squirrel.Launcher;
 using Xunit;
 
 namespace Squirrel.Launcher.Tests
