@@ -93,6 +93,7 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.Equal(Executable("1.1.0"), process.StartInfo.FileName);
 			Assert.Equal("a b", process.StartInfo.Arguments);
+			Assert.True(File.Exists(Executable("1.1.0")));
 			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
 		}
 
@@ -108,6 +109,7 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.Equal(Executable("1.10.0"), process.StartInfo.FileName);
 			Assert.True(File.Exists(Executable("1.11.0")));
+			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.11.0")).AppSettings.Settings["ServiceApiKey"].Value);
 		}
 
 		[Fact]
@@ -118,6 +120,9 @@ namespace Squirrel.Launcher.Tests
 
 			Release(UpdateLocation, "1.1.0");
 			Assert.Equal(Executable("1.1.0"), Application().Update(new[] { "a" }).StartInfo.FileName);
+
+			Release(UpdateLocation, "1.2.0");
+			Assert.Equal(Executable("1.2.0"), Application(updateAsync: true).Update(new[] { "a" }).StartInfo.FileName);
 		}
 
 		[Fact]
@@ -148,7 +153,7 @@ namespace Squirrel.Launcher.Tests
 			Release(UpdateLocation, "1.1.0");
 
 			Assert.True(Application().UpdateOnly());
-			Assert.True(File.Exists(Executable("1.1.0")));
+			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
 			Assert.False(Application().UpdateOnly());
 		}
 

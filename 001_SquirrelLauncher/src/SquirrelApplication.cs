@@ -235,6 +235,7 @@ namespace Squirrel.Launcher
 			SemanticVersion newVersion = GetLatestVersionAsync(progress).Result;
 			if (version != newVersion)
 			{
+				PostInstall(newVersion);
 				Trace.TraceInformation("[{0:yyyy/MM/dd HH:mm:ss}] Application update installed ({1} -> {2}).", DateTime.Now, version, newVersion);
 				return true;
 			}
@@ -267,7 +268,7 @@ namespace Squirrel.Launcher
 		{
 			Trace.TraceInformation("[{0:yyyy/MM/dd HH:mm:ss}] Launch application...", DateTime.Now);
 			SemanticVersion latestVersion = GetLatestLocalVersion();
-			bool updateAsync = Settings.UpdateAsync && latestVersion != null;
+			bool updateAsync = Settings.UpdateAsync && latestVersion != null && !launchNewVersionOnly;
 			// ReSharper disable once InconsistentlySynchronizedField this is thread safe 
 			Process process = null;
 			using (LoadForm.Show(Settings.LoaderImage))
@@ -282,7 +283,10 @@ namespace Squirrel.Launcher
 					}
 					// ReSharper disable once InconsistentlySynchronizedField this is thread safe 
 					process = launchNewVersionOnly && latestVersion == version ? null : StartVersion(version, args);
-					if (updateAsync) getLatestVersionAsyncTask.Wait(Settings.UpdateTimeout);
+					if (updateAsync && getLatestVersionAsyncTask.Wait(Settings.UpdateTimeout) && getLatestVersionAsyncTask.Result != latestVersion)
+					{
+						PostInstall(getLatestVersionAsyncTask.Result);
+					}
 				}).Wait();
 
 			}
