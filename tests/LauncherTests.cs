@@ -93,7 +93,6 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.Equal(Executable("1.1.0"), process.StartInfo.FileName);
 			Assert.Equal("a b", process.StartInfo.Arguments);
-			Assert.True(File.Exists(Executable("1.1.0")));
 			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
 		}
 
@@ -153,6 +152,7 @@ namespace Squirrel.Launcher.Tests
 			Release(UpdateLocation, "1.1.0");
 
 			Assert.True(Application().UpdateOnly());
+			Assert.True(File.Exists(Executable("1.1.0")));
 			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
 			Assert.False(Application().UpdateOnly());
 		}
