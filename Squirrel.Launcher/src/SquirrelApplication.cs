@@ -301,7 +301,7 @@ namespace Squirrel.Launcher
 				Trace.TraceWarning("[{0:yyyy/MM/dd HH:mm:ss}] BasePath '{1}' not found", DateTime.Now, BasePath);
 				return null;
 			}
-			var versions = Directory.GetDirectories(BasePath, "app-*").Select(ExtractSemanticVersion).Where(sv => sv != null).Select(sv => sv).OrderBy(sv => sv).ToList();
+			var versions = Directory.GetDirectories(BasePath, "app-*").Select(ExtractSemanticVersion).Where(sv => sv != null).OrderBy(sv => sv).ToList();
 			// ReSharper disable once InvertIf
 			if (!versions.Any())
 			{
