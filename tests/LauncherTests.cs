@@ -40,6 +40,8 @@ namespace Squirrel.Launcher.Tests
 
 		private string Executable(string version) => Path.Combine(_directory, "SampleApp", $"app-{version}", "SampleApp.exe");
 
+		private string ServiceApiKey(string version) => ConfigurationManager.OpenExeConfiguration(Executable(version)).AppSettings.Settings["ServiceApiKey"].Value;
+
 		private SquirrelApplication Application(bool updateAsync = false) =>
 			new SquirrelApplication(new SquirrelSettings("SampleApp", "SampleApp.exe", UpdateLocation, TimeSpan.FromMinutes(1), updateAsync, _directory, null));
 
@@ -93,7 +95,7 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.Equal(Executable("1.1.0"), process.StartInfo.FileName);
 			Assert.Equal("a b", process.StartInfo.Arguments);
-			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
+			Assert.Equal("test-key", ServiceApiKey("1.1.0"));
 		}
 
 		[Fact]
@@ -108,7 +110,7 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.Equal(Executable("1.10.0"), process.StartInfo.FileName);
 			Assert.True(File.Exists(Executable("1.11.0")));
-			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.11.0")).AppSettings.Settings["ServiceApiKey"].Value);
+			Assert.Equal("test-key", ServiceApiKey("1.11.0"));
 		}
 
 		[Fact]
@@ -153,7 +155,7 @@ namespace Squirrel.Launcher.Tests
 
 			Assert.True(Application().UpdateOnly());
 			Assert.True(File.Exists(Executable("1.1.0")));
-			Assert.Equal("test-key", ConfigurationManager.OpenExeConfiguration(Executable("1.1.0")).AppSettings.Settings["ServiceApiKey"].Value);
+			Assert.Equal("test-key", ServiceApiKey("1.1.0"));
 			Assert.False(Application().UpdateOnly());
 		}
 
